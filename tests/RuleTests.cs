@@ -4,7 +4,6 @@
  */
 using System;
 using System.IO;
-using System.Linq;
 using FastAssetBundleLoader.Helpers;
 using FastAssetBundleLoader.Managers;
 using Xunit;
@@ -61,16 +60,18 @@ public sealed class RuleTests
         Assert.True(skip);
         Assert.False(store.TryGetAndTouch("deleted", out _));
 
-        string old = DateTime.UtcNow.AddDays(-31).ToString("o");
-        File.WriteAllLines(metadataPath, File.ReadAllLines(metadataPath).Append($"old\tcached\t{old}"));
+        // Twenty days unused: kept for 30 days of retention, dropped for 10 unless used since.
+        string old = DateTime.UtcNow.AddDays(-20).ToString("o");
+        File.AppendAllLines(metadataPath, [$"old\tcached\t{old}", $"touched\tskipped\t{old}"]);
         File.WriteAllText(Path.Combine(m_Folder, "old.assetbundle"), "cached copy");
         File.WriteAllText(Path.Combine(m_Folder, "cached.assetbundle"), "cached copy");
+        Assert.True(new MetadataStore(metadataPath, m_Folder, 30).TryGetAndTouch("touched", out _));
 
-        store = new MetadataStore(metadataPath, m_Folder, 30);
+        store = new MetadataStore(metadataPath, m_Folder, 10);
         Assert.False(store.TryGetAndTouch("old", out _));
         Assert.False(File.Exists(Path.Combine(m_Folder, "old.assetbundle")));
         Assert.True(File.Exists(Path.Combine(m_Folder, "cached.assetbundle")));
-        Assert.DoesNotContain("old", File.ReadAllText(metadataPath));
-        Assert.True(new MetadataStore(metadataPath, m_Folder, 30).TryGetAndTouch("cached", out _));
+        Assert.True(store.TryGetAndTouch("touched", out _));
+        Assert.True(store.TryGetAndTouch("cached", out _));
     }
 }
