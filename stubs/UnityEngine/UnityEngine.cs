@@ -30,7 +30,7 @@ namespace UnityEngine
 
         public static bool operator !=(Object? first, Object? second) => !(first == second);
 
-        protected void Destroy() => m_IsDestroyed = true;
+        protected void ReleaseEngineObject() => m_IsDestroyed = true;
 
         private static bool IsMissing(Object? engineObject) => engineObject is null || engineObject.m_IsDestroyed;
     }
@@ -114,7 +114,7 @@ namespace UnityEngine
             return new AssetBundleRecompressOperation(AssetBundleLoadResult.Success, "Recompressed.");
         }
 
-        public void Unload(bool unloadAllLoadedObjects) => Destroy();
+        public void Unload(bool unloadAllLoadedObjects) => ReleaseEngineObject();
 
         private static AssetBundle? ReadFile(string path, ulong offset)
         {
