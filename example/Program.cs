@@ -19,8 +19,9 @@ var mainThread = new MainThreadContext();
 SynchronizationContext.SetSynchronizationContext(mainThread);
 
 string[] loadWays = { "file", "file-async", "stream", "stream-async", "memory", "memory-async" };
-string loadWay = args.Length > 0 && loadWays.Contains(args[0]) ? args[0] : "file";
-string[] bundlePaths = args.Skip(loadWays.Contains(args.FirstOrDefault()) ? 1 : 0).ToArray();
+bool loadWayGiven = args.Length > 0 && loadWays.Contains(args[0]);
+string loadWay = loadWayGiven ? args[0] : "file";
+string[] bundlePaths = args.Skip(loadWayGiven ? 1 : 0).ToArray();
 
 // The preloader patches the assemblies that a patcher targets, then lets it finish.
 Console.WriteLine($"Assemblies the patcher targets: {FastAssetBundleLoaderPatcher.TargetDLLs.Count()}");
