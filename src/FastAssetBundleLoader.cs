@@ -43,7 +43,7 @@ namespace FastAssetBundleLoader
             Harmony.PatchAll(typeof(FastAssetBundleLoaderPatcher).Assembly);
         }
 
-        public static void Patch(AssemblyDefinition e)
+        public static void Patch(AssemblyDefinition assembly)
         {
             // No assemblies need to be patched before the game starts.
         }
@@ -422,7 +422,7 @@ namespace FastAssetBundleLoader
         {
             cachedPath = string.Empty;
 
-            long original;
+            long originalPosition;
             try
             {
                 if (!stream.CanSeek)
@@ -430,8 +430,8 @@ namespace FastAssetBundleLoader
                     return false;
                 }
 
-                original = stream.Position;
-                if (original != 0)
+                originalPosition = stream.Position;
+                if (originalPosition != 0)
                 {
                     return false;
                 }
@@ -457,7 +457,7 @@ namespace FastAssetBundleLoader
             {
                 // Restoring the position matters most when result is false, because Unity's
                 // original method will then read this same stream.
-                stream.Position = original;
+                stream.Position = originalPosition;
             }
             catch (Exception e)
             {
