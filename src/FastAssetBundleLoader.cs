@@ -72,7 +72,7 @@ namespace FastAssetBundleLoader
         /// Set before the hooks are installed, so every prefix can use it with the null-forgiving
         /// operator.
         /// </summary>
-        internal static FastAssetBundleLoader.Managers.AssetBundleCacheManager? CacheManager { get; private set; }
+        internal static AssetBundleCacheManager? CacheManager { get; private set; }
 
         internal static ManualLogSource Logger { get; private set; } = null!;
 

@@ -12,7 +12,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using FastAssetBundleLoader.Helpers;
-using FastAssetBundleLoader;
 using UnityEngine;
 
 namespace FastAssetBundleLoader.Managers;
