@@ -236,7 +236,7 @@ namespace FastAssetBundleLoader
                     1024 * 1024,
                     FileOptions.SequentialScan);
 
-                if (TryResolveCachedPath(stream, out string cachedPath))
+                if (TryResolveCachedPath(stream, out string? cachedPath))
                 {
                     path = cachedPath;
                 }
@@ -267,7 +267,7 @@ namespace FastAssetBundleLoader
                 return true;
             }
 
-            if (TryResolveCachedPath(stream, out string cachedPath))
+            if (TryResolveCachedPath(stream, out string? cachedPath))
             {
                 // If the cached file fails to load, the original method still runs as a fallback.
                 AssetBundle? cachedBundle = LoadCachedBundle(cachedPath);
@@ -294,7 +294,7 @@ namespace FastAssetBundleLoader
                 return true;
             }
 
-            if (TryResolveCachedPath(stream, out string cachedPath))
+            if (TryResolveCachedPath(stream, out string? cachedPath))
             {
                 AssetBundleCreateRequest? cachedRequest = LoadCachedBundleAsync(cachedPath);
                 if (cachedRequest is not null)
@@ -320,7 +320,7 @@ namespace FastAssetBundleLoader
                 return true;
             }
 
-            if (TryResolveCachedPath(binary, out string cachedPath))
+            if (TryResolveCachedPath(binary, out string? cachedPath))
             {
                 AssetBundle? cachedBundle = LoadCachedBundle(cachedPath);
                 if (cachedBundle is not null)
@@ -346,7 +346,7 @@ namespace FastAssetBundleLoader
                 return true;
             }
 
-            if (TryResolveCachedPath(binary, out string cachedPath))
+            if (TryResolveCachedPath(binary, out string? cachedPath))
             {
                 AssetBundleCreateRequest? cachedRequest = LoadCachedBundleAsync(cachedPath);
                 if (cachedRequest is not null)
@@ -418,7 +418,7 @@ namespace FastAssetBundleLoader
         /// stream and the position has to be put back. For example, a stream at position 0 is
         /// hashed, rewound to 0, and then either replaced or read by Unity from the start.
         /// </summary>
-        private static bool TryResolveCachedPath(Stream stream, out string cachedPath)
+        private static bool TryResolveCachedPath(Stream stream, [NotNullWhen(true)] out string? cachedPath)
         {
             cachedPath = string.Empty;
 
@@ -471,7 +471,7 @@ namespace FastAssetBundleLoader
         /// <summary>
         /// Byte arrays have no position to restore; the cache manager wraps them in its own stream.
         /// </summary>
-        private static bool TryResolveCachedPath(byte[] binary, out string cachedPath)
+        private static bool TryResolveCachedPath(byte[] binary, [NotNullWhen(true)] out string? cachedPath)
         {
             cachedPath = string.Empty;
             try
